@@ -247,9 +247,10 @@ namespace MyMfcLicenseLocker
 
         public void SetUpdateHandler(IntPtr handler)
         {
+            ReleaseUpdateHandler();
             DoUpdateLicense = (Action)Marshal.GetDelegateForFunctionPointer(handler, typeof(Action));
             // The GCHandle keeps the wrapper delegate reachable until ReleaseUpdateHandler frees
-            // it. A second call overwrites the handle without freeing the earlier one.
+            // it. A second call frees the earlier handle first.
             gcHandle = GCHandle.Alloc(DoUpdateLicense, GCHandleType.Normal);
         }
 
@@ -261,6 +262,7 @@ namespace MyMfcLicenseLocker
             {
                 gcHandle.Free();
             }
+            DoUpdateLicense = null;
         }
 
         public bool GetLoadUpgradeLicense()

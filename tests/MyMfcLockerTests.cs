@@ -128,6 +128,9 @@ namespace MyMfcLicenseLocker.Tests
             locker.ValidateLicense(license);
             Assert.Equal(1, calls);
             locker.ReleaseUpdateHandler();
+            Write("c");
+            locker.ValidateLicense(license);
+            Assert.Equal(1, calls);
             GC.KeepAlive(changed);
         }
 
